@@ -34,7 +34,7 @@ namespace VelmeTo.Library.Senders
 
         public string PortName { get; set; } = "";
 
-        public int BaudRate { get; set; } = 115200;
+        public int BaudRate { get; set; }
     }
 
     public class SenderMessageReceivedEventArgs : EventArgs

@@ -71,6 +71,16 @@ namespace ZensaTiaUhfReader.Tests
         }
 
         [Fact]
+        public void FirmwareUpdateStandardOverTcpSendsChunksOf2500Bytes()
+        {
+            byte[] image = Enumerable.Range(0, 3000).Select(i => (byte)i).ToArray();
+            var progress = new List<int>();
+            Assert.True(_reader.FirmwareUpdateStandard(image, progress.Add).Success);
+            Assert.Equal(image, _stub.FirmwareImage);
+            Assert.Equal([50, 100], progress);
+        }
+
+        [Fact]
         public void ActivationReportsTagsAndResetClearsTheBuffer()
         {
             Assert.True(_reader.SetDeviceActivationState(true).Success);
