@@ -67,7 +67,6 @@ namespace ZensaTiaReaderStub
         private readonly TcpListener _listener;
         private readonly HttpListener _httpListener = new HttpListener();
         private int _nextChunk;
-        private bool _active;
 
         public ReaderStub(IPAddress address, int port)
         {
@@ -202,12 +201,11 @@ namespace ZensaTiaReaderStub
                     case 0x33:
                         return FirmwareChunk(data);
                     case 0x30:
-                        _active = false;
                         _buffer.Clear();
                         return Done();
                     case 0x39:
-                        _active = data[0] == 0x01;
-                        if (_active)
+                        // Active: each tag in the field is reported once; inactive: nothing more to report
+                        if (data[0] == 0x01)
                         {
                             reports.AddRange(Tags.Select(tag => Record(tag, true, true)));
                             _buffer.AddRange(reports);
