@@ -283,8 +283,8 @@ namespace VelmeTo.Library.DeviceProtocols.Vendors.ZensaTia.ZensaTiaUhfReader
 
                     content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
 
-                    var response = await httpClient.PostAsync(urlFirmwareUpload, content);
-                    var responseString = await response.Content.ReadAsStringAsync();
+                    var response = await httpClient.PostAsync(urlFirmwareUpload, content).ConfigureAwait(false);
+                    var responseString = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
 
                     if (response.IsSuccessStatusCode)
                     {
@@ -396,6 +396,19 @@ namespace VelmeTo.Library.DeviceProtocols.Vendors.ZensaTia.ZensaTiaUhfReader
                     result.Success = false;
                     result.Message = "Empty response after firmware update.";
                     result.MessageCode = MessageCodes.GENERAL_RESPONSE_EMPTY;
+                    return result;
+                }
+                if (!CheckResponseHeader(eofResp.RawData, cc, out byte eofStatus, out string eofErrorMessage))
+                {
+                    result.Success = false;
+                    result.Message = eofErrorMessage;
+                    result.MessageCode = MessageCodes.GENERAL_RESPONSE_INVALID;
+                    return result;
+                }
+                if (eofStatus != 0)
+                {
+                    result.Success = false;
+                    result.MessageCode = eofStatus;
                     return result;
                 }
 
@@ -788,6 +801,12 @@ namespace VelmeTo.Library.DeviceProtocols.Vendors.ZensaTia.ZensaTiaUhfReader
                     result.MessageCode = MessageCodes.GENERAL_RESPONSE_INVALID;
                     return result;
                 }
+                if (status != 0)
+                {
+                    result.Success = false;
+                    result.MessageCode = status;
+                    return result;
+                }
 
                 int offset = 4;
                 InventoryData data = new InventoryData();
@@ -874,6 +893,12 @@ namespace VelmeTo.Library.DeviceProtocols.Vendors.ZensaTia.ZensaTiaUhfReader
                     result.Success = false;
                     result.Message = errorMessage;
                     result.MessageCode = MessageCodes.GENERAL_RESPONSE_INVALID;
+                    return result;
+                }
+                if (status != 0)
+                {
+                    result.Success = false;
+                    result.MessageCode = status;
                     return result;
                 }
 

@@ -12,6 +12,13 @@ namespace ZensaTiaUhfReader.Tests
     {
         private static readonly byte[] Image = Enumerable.Range(0, 3000).Select(i => (byte)(i * 7)).ToArray();
 
+        private sealed class BlockedContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback callback, object? state)
+            {
+            }
+        }
+
         [Fact]
         public void FirmwareUpdateOverTcpPostsTheImage()
         {
@@ -24,6 +31,17 @@ namespace ZensaTiaUhfReader.Tests
             Assert.True(reader.FirmwareUpdate(Image, progress.Add).Success);
             Assert.Equal(Image, stub.FirmwareImage);
             Assert.Equal(100, progress.Last());
+
+            // Called from a thread whose context runs nothing while that thread waits, as a UI thread does
+            ManagerResultBase? fromUiThread = null;
+            var uiThread = new Thread(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(new BlockedContext());
+                fromUiThread = reader.FirmwareUpdate(Image, _ => { });
+            }) { IsBackground = true };
+            uiThread.Start();
+            Assert.True(uiThread.Join(10000));
+            Assert.True(fromUiThread!.Success);
 
             ManagerResultBase empty = reader.FirmwareUpdate([], progress.Add);
             Assert.False(empty.Success);

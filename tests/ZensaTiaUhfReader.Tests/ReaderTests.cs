@@ -202,6 +202,22 @@ namespace ZensaTiaUhfReader.Tests
             Assert.Equal(MessageCodes.NOT_CONNECTED, result.MessageCode);
         }
 
+        [Fact]
+        public void DeviceStatusFailsInventoryBufferReadAndTheFirmwareEnd()
+        {
+            // Each error status comes with bytes that would read as a tag
+            using var peer = new FakeReader(
+                [0x05, 0x00, 0x18, 0x02, 0x01, 0xAA, 0xBB],
+                [0x07, 0x00, 0x06, 0x02, 0x01, 0xAA, 0xBB, 0x01, 0xC8],
+                [0x02, 0x00, 0x33, 0x00],
+                [0x02, 0x00, 0x33, 0x08]);
+            var reader = new DefaultUhfReaderManager(new SenderConfigTcp { IpAddress = "127.0.0.1", Port = peer.Port });
+            Assert.True(reader.Connect());
+            ManagerResultBase[] results = [reader.GetInventory(false, false), reader.ReadBufferData(10, false), reader.FirmwareUpdateStandard([0x01], _ => { })];
+            reader.Disconnect();
+            Assert.Equal([(false, 0x02), (false, 0x02), (false, 0x08)], results.Select(result => (result.Success, result.MessageCode)));
+        }
+
         [Theory]
         [InlineData(new byte[] { 0x01, 0x00, 0xE9 }, MessageCodes.GENERAL_RESPONSE_INVALID)]
         [InlineData(new byte[] { 0x03, 0x00, 0xE9, 0x00, 0x41 }, MessageCodes.GENERAL_RESPONSE_EMPTY)]
