@@ -816,8 +816,8 @@ namespace VelmeTo.Library.DeviceProtocols.Vendors.ZensaTia.ZensaTiaUhfReader
                     if (offset >= resp.RawData.Length)
                         break; // Verhindert out-of-range
 
-                    int tidLength = resp.RawData[offset++] * 2;
-                    if (offset + tidLength > resp.RawData.Length)
+                    int epcLength = resp.RawData[offset++] * 2;
+                    if (offset + epcLength > resp.RawData.Length)
                     {
                         result.Success = false;
                         result.Message = errorMessage;
@@ -826,19 +826,19 @@ namespace VelmeTo.Library.DeviceProtocols.Vendors.ZensaTia.ZensaTiaUhfReader
                         return result;
                     }
 
-                    InventoryTagData tagdata = new InventoryTagData
+                    InventoryTagData tagData = new InventoryTagData
                     {
-                        Epc = new byte[tidLength]
+                        Epc = new byte[epcLength]
                     };
-                    Array.Copy(resp.RawData, offset, tagdata.Epc, 0, tidLength);
-                    offset += tidLength;
+                    Array.Copy(resp.RawData, offset, tagData.Epc, 0, epcLength);
+                    offset += epcLength;
 
                     if (includeAntenna)
                     {
                         if (offset >= resp.RawData.Length)
                             break;
 
-                        tagdata.AntennaNumber = resp.RawData[offset++];
+                        tagData.AntennaNumber = resp.RawData[offset++];
                     }
 
                     if (includeRSSI)
@@ -846,10 +846,10 @@ namespace VelmeTo.Library.DeviceProtocols.Vendors.ZensaTia.ZensaTiaUhfReader
                         if (offset >= resp.RawData.Length)
                             break;
 
-                        tagdata.Rssi = resp.RawData[offset++];
+                        tagData.Rssi = resp.RawData[offset++];
                     }
 
-                    data.Tags.Add(tagdata);
+                    data.Tags.Add(tagData);
                 }
 
                 result.Success = true;
@@ -910,8 +910,8 @@ namespace VelmeTo.Library.DeviceProtocols.Vendors.ZensaTia.ZensaTiaUhfReader
                     if (offset >= resp.RawData.Length)
                         break; // Verhindert out-of-range
 
-                    int tidLength = resp.RawData[offset++] * 2;
-                    if (offset + tidLength > resp.RawData.Length)
+                    int epcLength = resp.RawData[offset++] * 2;
+                    if (offset + epcLength > resp.RawData.Length)
                     {
                         result.Success = false;
                         result.Message = errorMessage;
@@ -920,23 +920,23 @@ namespace VelmeTo.Library.DeviceProtocols.Vendors.ZensaTia.ZensaTiaUhfReader
                         return result;
                     }
 
-                    InventoryTagData tagdata = new InventoryTagData
+                    InventoryTagData tagData = new InventoryTagData
                     {
-                        Epc = new byte[tidLength]
+                        Epc = new byte[epcLength]
                     };
-                    Array.Copy(resp.RawData, offset, tagdata.Epc, 0, tidLength);
-                    offset += tidLength;
+                    Array.Copy(resp.RawData, offset, tagData.Epc, 0, epcLength);
+                    offset += epcLength;
 
                     if (offset >= resp.RawData.Length)
                         break;
 
-                    tagdata.AntennaNumber = resp.RawData[offset++];
+                    tagData.AntennaNumber = resp.RawData[offset++];
 
                     if (offset >= resp.RawData.Length)
                         break;
 
-                    tagdata.Rssi = resp.RawData[offset++];
-                    data.Tags.Add(tagdata);
+                    tagData.Rssi = resp.RawData[offset++];
+                    data.Tags.Add(tagData);
                 }
 
                 result.Success = true;
@@ -1123,10 +1123,10 @@ namespace VelmeTo.Library.DeviceProtocols.Vendors.ZensaTia.ZensaTiaUhfReader
                     return result;
                 }
 
-                ushort UIIlegth = (ushort)(currentEpc.Length / 2);
+                ushort currentEpcLength = (ushort)(currentEpc.Length / 2);
                 List<byte> request = new List<byte>();
-                request.Add((byte)((UIIlegth >> 8) & 0xFF));
-                request.Add((byte)(UIIlegth & 0xFF));
+                request.Add((byte)((currentEpcLength >> 8) & 0xFF));
+                request.Add((byte)(currentEpcLength & 0xFF));
                 request.AddRange(currentEpc);
                 request.AddRange(password);
                 request.Add((byte)memoryBank);
@@ -1227,11 +1227,11 @@ namespace VelmeTo.Library.DeviceProtocols.Vendors.ZensaTia.ZensaTiaUhfReader
                     return result;
                 }
 
-                ushort UIILength = (ushort)(currentEpc.Length / 2);
+                ushort currentEpcLength = (ushort)(currentEpc.Length / 2);
 
                 List<byte> request = new List<byte>();
-                request.Add((byte)((UIILength >> 8) & 0xFF));
-                request.Add((byte)(UIILength & 0xFF));
+                request.Add((byte)((currentEpcLength >> 8) & 0xFF));
+                request.Add((byte)(currentEpcLength & 0xFF));
                 request.AddRange(currentEpc);
                 request.AddRange(password);
                 request.Add((byte)memoryBank);
