@@ -541,7 +541,7 @@ namespace VelmeTo.Library.DeviceProtocols.Vendors.ZensaTia.ZensaTiaUhfReader
                 int minimalLength = 2;
 
                 // Default response is 0x0000 --> return loss is 0
-                if (resp.RawData.Length < 4 + minimalLength)
+                if (resp.RawData.Length < ResponseOffset + minimalLength)
                 {
                     result.Success = false;
                     result.Message = "Empty or invalid reflected power response.";
@@ -549,7 +549,7 @@ namespace VelmeTo.Library.DeviceProtocols.Vendors.ZensaTia.ZensaTiaUhfReader
                     return result;
                 }
 
-                decimal returnLoss = (decimal)((ushort)(resp.RawData[4] << 8 | resp.RawData[5])) / 10.0m;
+                decimal returnLoss = (resp.RawData[ResponseOffset] << 8 | resp.RawData[ResponseOffset + 1]) / 10.0m;
 
                 result.Success = true;
                 result.Data = new ReflectedPowerData { ReturnLoss = returnLoss };
@@ -702,14 +702,14 @@ namespace VelmeTo.Library.DeviceProtocols.Vendors.ZensaTia.ZensaTiaUhfReader
                 T data = new T();
                 int expectedPayloadLength = data.GetExpectedLength();
 
-                if (resp.RawData.Length < 4 + expectedPayloadLength)
+                if (resp.RawData.Length < ResponseOffset + expectedPayloadLength)
                 {
                     result.Success = false;
                     result.Message = "Empty or invalid reflected power response.";
                     result.MessageCode = MessageCodes.GENERAL_RESPONSE_EMPTY;
                     return result;
                 }
-                data.LoadFromBytes(resp.RawData.Skip(4).ToArray());
+                data.LoadFromBytes(resp.RawData.Skip(ResponseOffset).ToArray());
 
                 result.Success = true;
                 result.Data = data;
@@ -808,7 +808,7 @@ namespace VelmeTo.Library.DeviceProtocols.Vendors.ZensaTia.ZensaTiaUhfReader
                     return result;
                 }
 
-                int offset = 4;
+                int offset = ResponseOffset;
                 InventoryData data = new InventoryData();
 
                 while (offset < resp.RawData.Length)
@@ -902,7 +902,7 @@ namespace VelmeTo.Library.DeviceProtocols.Vendors.ZensaTia.ZensaTiaUhfReader
                     return result;
                 }
 
-                int offset = 4;
+                int offset = ResponseOffset;
                 InventoryData data = new InventoryData();
 
                 while (offset < resp.RawData.Length)
@@ -1160,9 +1160,8 @@ namespace VelmeTo.Library.DeviceProtocols.Vendors.ZensaTia.ZensaTiaUhfReader
                 }
 
                 int expectedDataLength = 2 * wordCount;
-                int minimalLength = expectedDataLength;
 
-                if (resp.RawData.Length < ResponseOffset + minimalLength)
+                if (resp.RawData.Length < ResponseOffset + expectedDataLength)
                 {
                     result.Success = false;
                     result.Message = "Empty or invalid reflected power response.";
@@ -1170,9 +1169,7 @@ namespace VelmeTo.Library.DeviceProtocols.Vendors.ZensaTia.ZensaTiaUhfReader
                     return result;
                 }
 
-                int payloadStartIndex = 4; 
-
-                if ((resp.RawData.Length - payloadStartIndex) % 2 != 0)
+                if ((resp.RawData.Length - ResponseOffset) % 2 != 0)
                 {
                     result.Success = false;
                     result.Message = "ReadTagData command failed.";
@@ -1182,7 +1179,7 @@ namespace VelmeTo.Library.DeviceProtocols.Vendors.ZensaTia.ZensaTiaUhfReader
 
                 // Daten extrahieren
                 List<byte[]> blockData = new List<byte[]>();
-                for (int i = payloadStartIndex; i < resp.RawData.Length; i += 2)
+                for (int i = ResponseOffset; i < resp.RawData.Length; i += 2)
                 {
                     blockData.Add(new byte[] { resp.RawData[i], resp.RawData[i + 1] });
                 }
@@ -1190,7 +1187,7 @@ namespace VelmeTo.Library.DeviceProtocols.Vendors.ZensaTia.ZensaTiaUhfReader
                 result.Success = true;
                 result.Data = new TagData
                 {
-                    BlockData = new List<byte[]>(blockData)
+                    BlockData = blockData
                 };
 
               
