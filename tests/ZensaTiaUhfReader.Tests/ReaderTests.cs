@@ -7,7 +7,7 @@ using ZensaTiaReaderStub;
 
 namespace ZensaTiaUhfReader.Tests
 {
-    // Every job of DefaultUhfReaderManager over TCP against the reader's stand-in
+    // Every public call of DefaultUhfReaderManager over TCP against the reader's stand-in
     public class ReaderTests : IDisposable
     {
         private static readonly byte[] EpcA = Convert.FromHexString("E2000017221101441890ABCD");
